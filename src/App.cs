@@ -8,6 +8,8 @@ public class App : Application {
 
     private EventWaitHandle? _activate;
 
+    [STAThread] static void Main() => new App().Run();
+
     protected override void OnStartup(StartupEventArgs e) {
         base.OnStartup(e);
         // Named per session; if it already exists, another instance is running, so this one only

@@ -24,7 +24,7 @@ internal sealed class Feeds(HttpMessageHandler? handler = null, TimeProvider? cl
 
     static IEnumerable<Match> Matches(string text, string pattern) =>
         Regex.Matches(text, pattern, RegexOptions.IgnoreCase | RegexOptions.Singleline, TimeSpan.FromSeconds(2));
-    static string Clean(string text) => Regex.Replace(WebUtility.HtmlDecode(Regex.Replace(text, "<[^>]+>", " ")), @"\s+", " ").Trim();
+    internal static string Clean(string text) => Regex.Replace(WebUtility.HtmlDecode(Regex.Replace(text, "<[^>]+>", " ")), @"\s+", " ").Trim();
 
     internal static List<Block> Weekly(string body, DateTimeOffset now)
     {
