@@ -5,7 +5,8 @@ public class StartTests
     [Fact]
     public void WithoutCacheTheSeedGivesPayrollReleasesInVietnamTime()
     {
-        var releases = CalendarData.Compose(CalendarData.DecodeCache("{}")).Where(i => i.Event.Nfp).ToList();
+        // What CalendarData.Read gives when there is no cache.
+        var releases = CalendarData.Compose(new Data([], null!, null!, null, null)).Where(i => i.Event.Nfp).ToList();
         Assert.Equal(CalendarData.Seed.Releases.Select(r => r.Period), releases.Select(i => i.Period));
         Assert.Equal(releases.OrderBy(i => i.Event.At), releases);
         // 08:30 in New York is 20:30 in Vietnam in winter and 19:30 in summer time.
