@@ -28,7 +28,8 @@ sealed class Pages : HttpMessageHandler
 
 sealed class Clock(DateTimeOffset now) : TimeProvider
 {
-    public override DateTimeOffset GetUtcNow() => now;
+    internal DateTimeOffset Now = now;
+    public override DateTimeOffset GetUtcNow() => Now;
 }
 
 static class Make

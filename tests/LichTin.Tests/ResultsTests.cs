@@ -4,11 +4,12 @@ namespace LichTin.Tests;
 
 public class ResultsTests
 {
-    internal static string Rss(string title, string pubDate, string cells) => $"""
+    internal static string Rss(string title, string pubDate, string cells,
+        string headers = "<th>Actual</th><th>Consensus</th><th>Previous</th>") => $"""
         <rss><channel><item><title>{title}</title>
         <link>https://www.myfxbook.com/forex-economic-calendar/united-states/inflation-rate-mom</link>
         <pubDate>{pubDate}</pubDate>
-        <description><![CDATA[<table><tr><th>Actual</th><th>Consensus</th><th>Previous</th></tr><tr>{cells}</tr></table>]]></description>
+        <description><![CDATA[<table><tr>{headers}</tr><tr>{cells}</tr></table>]]></description>
         </item></channel></rss>
         """;
 
@@ -34,6 +35,26 @@ public class ResultsTests
         Assert.Equal(("0.4%", "BLS"), (item.Event.Actual, item.Source));
         item = MarketFeed.WithResult(e with { Actual = "0.3%" }, [Quote("0.5%", ReleaseSources.AtlasName)]);
         Assert.Equal(("0.3%", "Forex Factory"), (item.Event.Actual, item.Source));
+    }
+
+    [Fact]
+    public async Task StoredFiguresStayWhenAnUpdateLacksThemAndStoredFedDecisionsFillTheRate()
+    {
+        var cpi = new Econ(Make.Utc(12, 8, 13, 30), "CPI m/m", "USD", "High");
+        var rate = new Econ(Make.Utc(12, 9, 19), "Federal Funds Rate", "USD", "High");
+        var statement = "https://www.federalreserve.gov/newsevents/pressreleases/monetary20261209a.htm";
+        var saved = new MarketSnapshot([new(cpi.At, "USD", cpi.Title, "", "0.3%", "0.2%", "Myfxbook", "u")],
+            [new(new DateOnly(2026, 12, 9), "3.75%", "3.50–3.75%", statement)], []);
+        var pages = new Pages().Add(MarketFeed.Rss, Rss("United States Inflation Rate MoM", "Tue, 08 Dec 2026 13:30:00 GMT", "<td>0.4%</td>", "<th>Actual</th>"));
+        var feed = new MarketFeed(new HttpClient(pages), (_, _) => throw new HttpRequestException());
+        var now = rate.At.AddMinutes(5);
+        var snapshot = await feed.Update(saved, [new("ff-20261206", now, cpi.At, now, [cpi, rate])], now, false, CancellationToken.None);
+        Assert.Equal([("CPI m/m", "0.4%", "0.3%", "0.2%"), ("Federal Funds Rate", "3.75%", "", "")],
+            snapshot.Values.OrderBy(q => q.At).Select(q => (q.Title, q.Actual, q.Forecast, q.Previous)));
+        Assert.Equal(statement, snapshot.Values[1].Url);
+        // The failed checks are named by their first word.
+        Assert.Contains("Fed", snapshot.Notice.Split(", "));
+        Assert.Contains("CPI", snapshot.Notice.Split(", "));
     }
 
     [Fact]
