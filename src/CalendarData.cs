@@ -151,7 +151,7 @@ static class CalendarData
         jobs.Value.ToString("+#,##0;-#,##0;0", Vi);
 
     internal static string Month(string period) => DateTime.TryParseExact(period + "-01",
-        "yyyy-MM-dd", En, DateTimeStyles.None, out var month) ? month.ToString("MM/yyyy") : "—";
+        "yyyy-MM-dd", En, DateTimeStyles.None, out var month) ? month.ToString("MM/yyyy", En) : "—";
 
     internal static Release LatestScheduled(Dates schedule, DateTimeOffset now) =>
         (schedule ?? Seed).Releases.Where(r => Eastern(r.Eastern) <= now).MaxBy(r => r.Eastern)!;

@@ -105,7 +105,7 @@ internal sealed class EventRow(Item item, bool showDate, bool year = false, bool
     /// The date prefix appears only when showDate is set, and includes the year only when year is
     /// set.
     /// </summary>
-    public string Time => (showDate ? Day(item.Event).ToString(year ? "dd/MM/yyyy" : "dd/MM") + "   " : "") +
+    public string Time => (showDate ? Day(item.Event).ToString(year ? "dd/MM/yyyy" : "dd/MM", CalendarData.En) + "   " : "") +
         (item.Event.Holiday ? L("Cả ngày", "All day") : CalendarData.InVN(item.Event.At).ToString("HH:mm"));
     public string Code => item.Event.Currency == "All" ? L("Toàn cầu", "Global") : item.Event.Currency;
     public string Original => (item.Event.Nfp ? "US nonfarm payrolls" : item.Event.Title) + " · " + LanguageSettings.Source(item.Source, english);
@@ -125,7 +125,7 @@ internal sealed class EventRow(Item item, bool showDate, bool year = false, bool
         : item.Event.At > DateTimeOffset.UtcNow ? L("Chưa đến giờ", "Upcoming") : L("Chưa có số", "Pending");
     public string ActualInfo => item.Event.Actual.Length > 0
         ? L("Nguồn kết quả · ", "Actual source · ") + LanguageSettings.Source(item.Source, english)
-            + (item.ActualSourceUpdated is { } actualUpdated ? L(" · Bản nguồn ", " · Source updated ") + CalendarData.InVN(actualUpdated).ToString("dd/MM HH:mm") + L(" giờ VN", " Vietnam time") : "")
+            + (item.ActualSourceUpdated is { } actualUpdated ? L(" · Bản nguồn ", " · Source updated ") + CalendarData.InVN(actualUpdated).ToString("dd/MM HH:mm", CalendarData.En) + L(" giờ VN", " Vietnam time") : "")
             + (item.FirstResult is { } first
                 ? L($" · App nhận lần đầu {CalendarData.InVN(first.Seen):HH:mm:ss} giờ VN (+{Math.Ceiling((first.Seen - first.At).TotalSeconds):0} giây sau giờ lịch), {first.Source}, {first.Actual}",
                     $" · First received {CalendarData.InVN(first.Seen):HH:mm:ss} Vietnam time (+{Math.Ceiling((first.Seen - first.At).TotalSeconds):0}s after scheduled release), {LanguageSettings.Source(first.Source, true)}, {first.Actual}")

@@ -243,14 +243,14 @@ public partial class MainWindow : Window
         var day = (Picker.SelectedDate ?? _today).Date;
         var nfp = _all.Where(i => i.Event.Nfp).ToList();
         var next = nfp.FirstOrDefault(i => i.Event.At > now);
-        NextTime.Text = next is null ? L("Chờ lịch công bố", "Awaiting release schedule") : CalendarData.InVN(next.Event.At).ToString("HH:mm  ·  dd/MM/yyyy");
+        NextTime.Text = next is null ? L("Chờ lịch công bố", "Awaiting release schedule") : CalendarData.InVN(next.Event.At).ToString("HH:mm  ·  dd/MM/yyyy", CalendarData.En);
         // With no downloaded schedule, the seed schedule's check date is shown, and State labels
         // it as cached.
         var schedule = _data.Schedule ?? CalendarData.Seed;
         NextDetail.Text = next == null ? L("Chưa có kỳ kế tiếp trong lịch đã tải", "Next release date pending") :
             L("Giờ Việt Nam  ·  Kỳ " + CalendarData.Month(next.Period) + "  ·  " + next.Source,
               "Vietnam time  ·  Period " + CalendarData.Month(next.Period) + "  ·  " + LanguageSettings.Source(next.Source, true));
-        NextDetail.ToolTip = L("Lịch BLS kiểm tra ngày ", "BLS schedule checked on ") + CalendarData.InVN(schedule.Checked).ToString("dd/MM/yyyy");
+        NextDetail.ToolTip = L("Lịch BLS kiểm tra ngày ", "BLS schedule checked on ") + CalendarData.InVN(schedule.Checked).ToString("dd/MM/yyyy", CalendarData.En);
         var latest = _data.Payrolls?.Points.FirstOrDefault();
         LastNumber.Text = latest is null ? L("Chờ số liệu BLS", "Awaiting BLS data") :
             CalendarData.Change(_data.Payrolls, latest.Period) is { } change
@@ -289,7 +289,7 @@ public partial class MainWindow : Window
         var from = weekView ? ShiftDay(day, -(((int)day.DayOfWeek + 6) % 7)) : day;
         var last = weekView ? ShiftDay(from, 6) : day;
         Heading.Text = nfpView ? L("Lịch công bố Nonfarm Payrolls", "Nonfarm payrolls release calendar")
-               : weekView ? L($"Tuần {from:dd/MM} – {last:dd/MM/yyyy}", $"Week of {from:dd/MM} – {last:dd/MM/yyyy}")
+               : weekView ? L(FormattableString.Invariant($"Tuần {from:dd/MM} – {last:dd/MM/yyyy}"), FormattableString.Invariant($"Week of {from:dd/MM} – {last:dd/MM/yyyy}"))
                : (_english ? CalendarData.En : CalendarData.Vi).TextInfo.ToTitleCase(day.ToString("dddd, dd/MM/yyyy", _english ? CalendarData.En : CalendarData.Vi));
         var source = nfpView ? nfp : _all.Where(i => EventRow.Day(i.Event) >= from && EventRow.Day(i.Event) <= last).ToList();
         var ccy = Currency.SelectedItem as string;
@@ -348,12 +348,12 @@ public partial class MainWindow : Window
         _jumpTo = _all.FirstOrDefault(i => EventRow.Day(i.Event) > last && Shown(i));
         Jump.Visibility = _jumpTo is not null && !nfpView ? Visibility.Visible : Visibility.Collapsed;
         if (_jumpTo is not null)
-            Jump.Content = L("Đến ngày có tin  ·  ", "Next day with events  ·  ") + EventRow.Day(_jumpTo.Event).ToString("dd/MM");
+            Jump.Content = L("Đến ngày có tin  ·  ", "Next day with events  ·  ") + EventRow.Day(_jumpTo.Event).ToString("dd/MM", CalendarData.En);
 
         var weeklyBlock = _data.Blocks.Where(b => b.Key.StartsWith("ff-")).MaxBy(b => b.Checked);
-        string Checked(DateTimeOffset? t) => t is null ? L("chưa tải", "pending") : CalendarData.InVN(t.Value).ToString("dd/MM HH:mm");
-        State.Text = L($"Lịch tuần {Checked(weeklyBlock?.Checked)}  ·  Số liệu BLS {Checked(_data.Payrolls?.Checked)}  ·  Lịch NFP {(_data.Schedule == null ? "bản lưu " : "")}{CalendarData.InVN(schedule.Checked):dd/MM/yyyy}",
-                       $"Weekly calendar {Checked(weeklyBlock?.Checked)}  ·  BLS data {Checked(_data.Payrolls?.Checked)}  ·  NFP schedule {(_data.Schedule == null ? "cached " : "")}{CalendarData.InVN(schedule.Checked):dd/MM/yyyy}") +
+        string Checked(DateTimeOffset? t) => t is null ? L("chưa tải", "pending") : CalendarData.InVN(t.Value).ToString("dd/MM HH:mm", CalendarData.En);
+        State.Text = L(FormattableString.Invariant($"Lịch tuần {Checked(weeklyBlock?.Checked)}  ·  Số liệu BLS {Checked(_data.Payrolls?.Checked)}  ·  Lịch NFP {(_data.Schedule == null ? "bản lưu " : "")}{CalendarData.InVN(schedule.Checked):dd/MM/yyyy}"),
+                       FormattableString.Invariant($"Weekly calendar {Checked(weeklyBlock?.Checked)}  ·  BLS data {Checked(_data.Payrolls?.Checked)}  ·  NFP schedule {(_data.Schedule == null ? "cached " : "")}{CalendarData.InVN(schedule.Checked):dd/MM/yyyy}")) +
                      (_notice.Length > 0 ? L("  ·  Chưa làm mới: ", "  ·  Update pending: ") + LanguageSettings.Source(_notice, _english) : "");
         if (_data.Markets is { } markets)
         {
