@@ -96,8 +96,8 @@ internal sealed class EventRow(Item item, bool showDate, bool year = false, bool
         // keeps its minus and zero prints as 0. Text that does not parse as a whole number is
         // shown unchanged.
         if (english && item.Event.Nfp && item.Source is "BLS" or "BLS · báo cáo"
-            && long.TryParse(raw, NumberStyles.AllowLeadingSign | NumberStyles.AllowThousands | NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite, CalendarData.Vi, out var textThousands))
-            return textThousands.ToString("+#,##0;-#,##0;0", CalendarData.En);
+            && long.TryParse(raw, NumberStyles.AllowLeadingSign | NumberStyles.AllowThousands | NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite, CalendarData.Vi, out var jobs))
+            return jobs.ToString("+#,##0;-#,##0;0", CalendarData.En);
         return raw;
     }
 

@@ -50,14 +50,14 @@ internal static class FastReleases
     {
         // Turning U+2212 minus into a hyphen lets signed figures parse, and collapsing whitespace
         // lets patterns match across line breaks.
-        var info = TimeZoneInfo.ConvertTime(e.At, CalendarData.NY); page = Regex.Replace(page.Replace('−', '-'), "\\s+", " ");
+        var eastern = TimeZoneInfo.ConvertTime(e.At, CalendarData.NY); page = Regex.Replace(page.Replace('−', '-'), "\\s+", " ");
         // The long-form release date must appear in the page, otherwise the report is treated as
         // not yet published.
-        if (!page.Contains(info.ToString("dddd, MMMM d, yyyy", CalendarData.En), StringComparison.OrdinalIgnoreCase)) throw new ReleasePendingException("US report has a different release date");
+        if (!page.Contains(eastern.ToString("dddd, MMMM d, yyyy", CalendarData.En), StringComparison.OrdinalIgnoreCase)) throw new ReleasePendingException("US report has a different release date");
         // Claims are shown in thousands, e.g. "218,000" becomes "218K".
         if (IsClaims(e)) { var m = Regex.Match(page, "UNEMPLOYMENT INSURANCE WEEKLY CLAIMS\\s+SEASONALLY ADJUSTED DATA\\s+In the week ending [A-Za-z]+ \\d{1,2}, the advance figure for seasonally adjusted initial claims was ([\\d,]+)\\b", RegexOptions.IgnoreCase); if (!m.Success) throw new InvalidDataException("Initial claims missing"); var v = decimal.Parse(m.Groups[1].Value, NumberStyles.AllowThousands, CalendarData.En) / 1000; return new(e.At, e.Currency, e.Title, v.ToString("0.###", CalendarData.En) + "K", "", "", Claims, ClaimsUrl, null); }
         var report = PayrollReader.Parse(page, PayrollUrl(e), Payroll);
-        if (!e.Nfp || report.Month.ToString("yyyy-MM", CalendarData.En) != info.AddMonths(-1).ToString("yyyy-MM", CalendarData.En)) throw new InvalidDataException("Different payroll reference period");
+        if (!e.Nfp || report.Month.ToString("yyyy-MM", CalendarData.En) != eastern.AddMonths(-1).ToString("yyyy-MM", CalendarData.En)) throw new InvalidDataException("Different payroll reference period");
         // Cut before the unemployment-rate clause so its numbers cannot be taken as the payroll
         // change.
         var payrollSentence = Regex.Split(report.Lead, ",?\\s+(?:and|while) (?:the )?unemployment rate", RegexOptions.IgnoreCase)[0];

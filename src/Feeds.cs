@@ -103,10 +103,10 @@ internal sealed class Feeds(HttpMessageHandler? handler = null, TimeProvider? cl
             // "(H:MM)", New York time.
             foreach (string raw in Regex.Split(day.Groups[2].Value, @"<br\s*/?>\s*<br\s*/?>", RegexOptions.IgnoreCase))
             {
-                var event_ = Regex.Match(Clean(raw), @"^(.*?)\s*\((\d{1,2}):(\d{2})\)\s*$");
-                if (!event_.Success) continue;
-                var at = baseDate.Add(new TimeSpan(int.Parse(event_.Groups[2].Value), int.Parse(event_.Groups[3].Value), 0));
-                string title = event_.Groups[1].Value.Trim();
+                var entry = Regex.Match(Clean(raw), @"^(.*?)\s*\((\d{1,2}):(\d{2})\)\s*$");
+                if (!entry.Success) continue;
+                var at = baseDate.Add(new TimeSpan(int.Parse(entry.Groups[2].Value), int.Parse(entry.Groups[3].Value), 0));
+                string title = entry.Groups[1].Value.Trim();
                 if (title.Length > 0)
                     events.Add(new Econ(CalendarData.Eastern(at), title, "USD", title == "Employment Situation" ? "High" : "", "", "", "", false));
             }

@@ -262,16 +262,16 @@ public partial class MainWindow : Window
         // Once a scheduled release is due, "Latest" names the waiting release and,
         // once it lands, shows its own figure instead of the previous month.
         var due = CalendarData.LatestScheduled(_data.Schedule, now);
-        var newsPrint = CalendarData.WaitingFor(_data.Payrolls, due)
+        var released = CalendarData.WaitingFor(_data.Payrolls, due)
             ? nfp.FirstOrDefault(i => i.Period == due!.Period && i.Event.Actual.Length > 0)
             : null;
-        if (newsPrint is not null)
+        if (released is not null)
         {
-            LastNumber.Text = EventRow.Value(newsPrint, _english) + L(" việc làm", " jobs");
-            LastLabel.Text = L("Nonfarm Mỹ  /  Tháng ", "US nonfarm payrolls  /  Month ") + CalendarData.Month(newsPrint.Period);
+            LastNumber.Text = EventRow.Value(released, _english) + L(" việc làm", " jobs");
+            LastLabel.Text = L("Nonfarm Mỹ  /  Tháng ", "US nonfarm payrolls  /  Month ") + CalendarData.Month(released.Period);
         }
-        LastDetail.Text = newsPrint is not null
-            ? L("Số công bố · ", "Released figure · ") + LanguageSettings.Source(newsPrint.Source, _english)
+        LastDetail.Text = released is not null
+            ? L("Số công bố · ", "Released figure · ") + LanguageSettings.Source(released.Source, _english)
             : CalendarData.WaitingFor(_data.Payrolls, due)
                 ? L("Đã đến giờ công bố · Đang chờ số liệu BLS kỳ ", "Release due · Awaiting BLS figures for ") + CalendarData.Month(due!.Period)
                 : L("Thay đổi so với tháng trước · Chuỗi BLS đã điều chỉnh mùa vụ",
@@ -330,9 +330,9 @@ public partial class MainWindow : Window
             : "");
         if (!nfpView)
         {
-            var due2 = rows.Where(r => r.Item.Event.At <= now && !MarketFeed.Document(r.Item.Event)).ToList();
-            if (due2.Count > 0)
-                Coverage.Text += L($" · Có số thực tế cho {due2.Count(r => r.Item.Event.Actual.Length > 0)}/{due2.Count} tin đã đến giờ", $" · Actuals for {due2.Count(r => r.Item.Event.Actual.Length > 0)}/{due2.Count} events due");
+            var dueRows = rows.Where(r => r.Item.Event.At <= now && !MarketFeed.Document(r.Item.Event)).ToList();
+            if (dueRows.Count > 0)
+                Coverage.Text += L($" · Có số thực tế cho {dueRows.Count(r => r.Item.Event.Actual.Length > 0)}/{dueRows.Count} tin đã đến giờ", $" · Actuals for {dueRows.Count(r => r.Item.Event.Actual.Length > 0)}/{dueRows.Count} events due");
         }
         Coverage.ToolTip = sourceText;
         // "US coverage" appears only when some block covers the range and none of them has the

@@ -90,16 +90,16 @@ internal sealed class MarketFeed(HttpClient http, Func<string, CancellationToken
         MarketQuote? forecast = found.FirstOrDefault(q => q.Forecast.Length > 0);
         MarketQuote? previous = found.FirstOrDefault(q => q.Previous.Length > 0);
         // The event's own forecast and previous values win over any quote.
-        string forecastSource = e.Forecast.Length > 0 ? e.Forecast
+        string forecastValue = e.Forecast.Length > 0 ? e.Forecast
             : forecast?.Forecast ?? "";
-        string previousSource = e.Previous.Length > 0 ? e.Previous
+        string previousValue = e.Previous.Length > 0 ? e.Previous
             : previous?.Previous ?? "";
         bool official = IsOfficial(verified?.Source);
         // An official actual always replaces the event's own value. Any other source fills it only
         // when the event has none.
         bool copy = verified is not null && (official || e.Actual.Length == 0);
         Econ result = e with { Actual = copy ? verified!.Actual : e.Actual,
-            Forecast = forecastSource, Previous = previousSource };
+            Forecast = forecastValue, Previous = previousValue };
         // When no actual is copied, the item is credited to Forex Factory.
         string source = copy ? verified!.Source : "Forex Factory";
         string url = copy ? verified!.Url : Factory;
@@ -204,11 +204,11 @@ internal sealed class MarketFeed(HttpClient http, Func<string, CancellationToken
         string text = Plain(html).Replace('‑', '-').Replace('–', '-');
         // Captures the lower and upper bounds. An optional "by N percentage points" clause before
         // the range is skipped.
-        const string case_ = @"the Committee (?:decided|voted) to [^.]{0,110}?" +
+        const string rangePattern = @"the Committee (?:decided|voted) to [^.]{0,110}?" +
             @"target range for the federal funds rate\s+(?:by\s+\d+(?:(?:-| )\d+/\d+|/\d+|\.\d+)?" +
             @"\s+percentage points?\s+)?(?:at|to|of)\s+(\d+(?:(?:-| )\d+/\d+|/\d+|\.\d+)?)" +
             @"\s+to\s+(\d+(?:(?:-| )\d+/\d+|/\d+|\.\d+)?)\s+percent";
-        Match match = Regex.Match(text, case_, Rx);
+        Match match = Regex.Match(text, rangePattern, Rx);
         if (!match.Success) throw new InvalidDataException("Missing announced target range");
         static decimal Rate(string value) {
             string[] parts = value.Replace('-', ' ').Split(' ');
@@ -231,7 +231,7 @@ internal sealed class MarketFeed(HttpClient http, Func<string, CancellationToken
     internal static List<MarketQuote> Oil(string html, List<Econ> events, DateTimeOffset now) {
         Match release = Regex.Match(html, @">\s*Release Date:\s*(\d+/\d+/\d{4})", Rx);
         if (!DateTime.TryParseExact(release.Groups[1].Value, "M/d/yyyy", CalendarData.En,
-            DateTimeStyles.None, out DateTime stockDate)) throw new InvalidDataException("Missing EIA release date");
+            DateTimeStyles.None, out DateTime releaseDate)) throw new InvalidDataException("Missing EIA release date");
         SortedDictionary<DateTime, decimal> points = [];
         foreach (Match matchRow in Regex.Matches(html, @"<tr\b[^>]*>(.*?)</tr>", Rx)) {
             List<string> cells = [.. Regex.Matches(matchRow.Groups[1].Value, @"<td\b[^>]*>(.*?)</td>", Rx)
@@ -251,36 +251,36 @@ internal sealed class MarketFeed(HttpClient http, Func<string, CancellationToken
         KeyValuePair<DateTime, decimal> latest = points.Last();
         // The latest observation must fall 1 to 9 days before the release date and must have a
         // point exactly one week earlier. Otherwise the page does not belong to this release.
-        int gap = (stockDate - latest.Key).Days;
+        int gap = (releaseDate - latest.Key).Days;
         if (gap is < 1 or > 9 || !points.TryGetValue(latest.Key.AddDays(-7), out decimal prev))
             throw new InvalidDataException("EIA observations do not match the release");
         // Actual is the latest weekly change. Previous is the change one week earlier, filled only
         // when a point two weeks back exists.
         return [.. events.Where(e => e.Currency == "USD" && e.Title == "Crude Oil Inventories" &&
-            e.At <= now && TimeZoneInfo.ConvertTime(e.At, CalendarData.NY).Date == stockDate)
+            e.At <= now && TimeZoneInfo.ConvertTime(e.At, CalendarData.NY).Date == releaseDate)
             .Select(e => new MarketQuote(e.At, e.Currency, e.Title,
-                Gb(latest.Value - prev),
-                "", points.TryGetValue(latest.Key.AddDays(-14), out decimal older) ? Gb(prev - older) : "",
+                MillionBarrels(latest.Value - prev),
+                "", points.TryGetValue(latest.Key.AddDays(-14), out decimal older) ? MillionBarrels(prev - older) : "",
                 "EIA", Energy))];
     }
     static bool IsUsCpi(Econ e) => e.Currency == "USD" && e.Title is "CPI m/m" or "CPI y/y" or
         "Core CPI m/m" or "Core CPI y/y";
     internal static List<MarketQuote> Cpi(string firstPage, DateTimeOffset at, List<Econ> events, string url) {
         DateTimeOffset date = TimeZoneInfo.ConvertTime(at, CalendarData.NY);
-        string docket = Regex.Replace(firstPage, @"\s+", " ");
-        Match m = Regex.Match(docket, @"\(ET\)\s+\w+,\s+([A-Z]+\s+\d{1,2},\s+\d{4})", Rx);
+        string text = Regex.Replace(firstPage, @"\s+", " ");
+        Match m = Regex.Match(text, @"\(ET\)\s+\w+,\s+([A-Z]+\s+\d{1,2},\s+\d{4})", Rx);
         Match tableMonth = Regex.Match(
-            docket, @"CONSUMER PRICE INDEX\s*[-–—]\s*([A-Z]+\s+\d{4})", Rx);
+            text, @"CONSUMER PRICE INDEX\s*[-–—]\s*([A-Z]+\s+\d{4})", Rx);
         // The report's own date must equal the event's New York date, so a report from another day
         // at the same address is rejected. The table month supplies the month named in the monthly
         // patterns.
         if (!DateTime.TryParseExact(m.Groups[1].Value, "MMMM d, yyyy", CalendarData.En,
-                DateTimeStyles.None, out DateTime actualDate) || actualDate.Date != date.Date ||
+                DateTimeStyles.None, out DateTime reportDate) || reportDate.Date != date.Date ||
             !DateTime.TryParseExact(tableMonth.Groups[1].Value, "MMMM yyyy", CalendarData.En,
-                DateTimeStyles.None, out DateTime refer)) throw new InvalidDataException("CPI report date does not match the event");
-        string monthName = refer.ToString("MMMM", CalendarData.En);
+                DateTimeStyles.None, out DateTime referenceMonth)) throw new InvalidDataException("CPI report date does not match the event");
+        string monthName = referenceMonth.ToString("MMMM", CalendarData.En);
         // Only the text after the table heading is searched.
-        string body = docket[(tableMonth.Index + tableMonth.Length)..];
+        string body = text[(tableMonth.Index + tableMonth.Length)..];
         Dictionary<string, string> patterns = new() {
             ["CPI m/m"] = @"\(CPI-U\)\s+(?:(rose|increased|advanced|fell|decreased|declined|dropped)\s+" +
                 @"(\d+(?:\.\d+)?)\s+percent|(?:was|remained)\s+(unchanged))\s+on a seasonally adjusted " +
@@ -314,7 +314,7 @@ internal sealed class MarketFeed(HttpClient http, Func<string, CancellationToken
     /// <summary>
     /// Divides by 1,000 and keeps three decimals, so a delta of -2,345 gives "-2.345M".
     /// </summary>
-    internal static string Gb(decimal delta) => (delta / 1_000).ToString("0.000", CalendarData.En) + "M";
+    internal static string MillionBarrels(decimal delta) => (delta / 1_000).ToString("0.000", CalendarData.En) + "M";
     record NasdaqRow(TimeOnly Time, string Currency, string Title,
         string Actual, string Forecast, string Previous);
     internal static List<MarketQuote> FromNasdaq(string json, DateOnly requested,
@@ -435,11 +435,11 @@ internal sealed class MarketFeed(HttpClient http, Func<string, CancellationToken
         // or in a saved quote. It tightens the Myfxbook and Nasdaq checks to 30 seconds.
         bool awaiting = ev.Any(e => e.At <= now && now - e.At < TimeSpan.FromMinutes(10) && !Document(e) &&
             e.Actual.Length == 0 && !known.Contains((e.At, e.Currency, e.Title)));
-        bool Materialized(Econ e, string publisher) => now - e.At < TimeSpan.FromMinutes(10) &&
+        bool StillAwaited(Econ e, string publisher) => now - e.At < TimeSpan.FromMinutes(10) &&
             !values.ContainsKey((e.At, e.Currency, e.Title, publisher));
         // Checks run every 15 seconds during the first ten minutes until this publisher has a
         // value, then every minute up to an hour, then every six hours.
-        double Frequency(Econ e, string publisher) => Materialized(e, publisher) ? 0.25 :
+        double Frequency(Econ e, string publisher) => StillAwaited(e, publisher) ? 0.25 :
             now - e.At < TimeSpan.FromHours(1) ? 1 : 360;
         // Only the latest occurrence of each series within eight days is checked.
         foreach (Econ e in ev.Where(e => e.At <= now && now - e.At < TimeSpan.FromDays(8))
