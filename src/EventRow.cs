@@ -146,7 +146,6 @@ internal sealed class EventRow(Item item, bool showDate, bool year = false, bool
 
     internal (string Label, string Url) ReadingLink(DateTimeOffset now)
     {
-        const string bls = "https://www.bls.gov/schedule/news_release/empsit.htm";
         // Fed pages are keyed by the meeting's New York date. Before the event only the meeting
         // calendar is linked.
         if (item.Event.Currency == "USD" && item.Event.Title is "FOMC Press Conference" or "FOMC Economic Projections" or "FOMC Statement" or "Federal Funds Rate")
@@ -154,7 +153,7 @@ internal sealed class EventRow(Item item, bool showDate, bool year = false, bool
             var fed = TimeZoneInfo.ConvertTime(item.Event.At, CalendarData.NY);
             var meeting = fed.ToString("yyyyMMdd", CalendarData.En);
             if (item.Event.At > now)
-                return (L("Lịch họp FOMC ↗", "FOMC calendar ↗"), "https://www.federalreserve.gov/monetarypolicy/fomccalendars.htm");
+                return (L("Lịch họp FOMC ↗", "FOMC calendar ↗"), MarketFeed.Fomc);
             return item.Event.Title switch
             {
                 "FOMC Press Conference" => (L("Họp báo Fed ↗", "Fed press conference ↗"),
@@ -169,7 +168,7 @@ internal sealed class EventRow(Item item, bool showDate, bool year = false, bool
         // opens its own source URL.
         if (item.Source != "BLS" || !item.Event.Nfp || !CalendarData.ValidPeriod(item.Period))
             return (L("Mở ", "Open ") + LanguageSettings.Source(item.Source, english) + " ↗", item.Url);
-        if (item.Event.At > now) return (L("Lịch công bố BLS ↗", "BLS release calendar ↗"), bls);
+        if (item.Event.At > now) return (L("Lịch công bố BLS ↗", "BLS release calendar ↗"), CalendarData.BlsUrl);
         // The release time has passed but no figure is in yet, so the link goes to the report
         // index rather than a dated archive page.
         if (string.IsNullOrWhiteSpace(item.Event.Actual))

@@ -157,7 +157,7 @@ internal sealed class Feeds(HttpMessageHandler? handler = null, TimeProvider? cl
         }
 
         var latestWeek = blocks.Values.Where(b => b.Key.StartsWith("ff-")).MaxBy(b => b.Checked);
-        Add("Lịch quốc tế", "https://nfs.faireconomy.media/ff_calendar_thisweek.json", latestWeek?.Checked, 0.25, 1.0 / 12,
+        Add("Lịch quốc tế", CalendarData.WeeklyUrl, latestWeek?.Checked, 0.25, 1.0 / 12,
             body =>
             {
                 var weeks = Weekly(body, now);
@@ -173,10 +173,10 @@ internal sealed class Feeds(HttpMessageHandler? handler = null, TimeProvider? cl
         // after its release time.
         bool hot = CalendarData.WaitingFor(stats, release)
             && now - releaseTime < TimeSpan.FromHours(3);
-        Add("Số liệu BLS", "https://api.bls.gov/publicAPI/v2/timeseries/data/CES0000000001",
+        Add("Số liệu BLS", CalendarData.StatsUrl,
             hot && stats?.Checked < releaseTime ? null : stats?.Checked, hot ? 0.25 : 3, hot ? 0.25 : 1, body =>
             { var value = Payroll(body, now); return () => stats = value; }, hot, releaseTime);
-        Add("Lịch BLS", "https://www.bls.gov/schedule/news_release/empsit.htm", dates?.Checked, 12, 1, body =>
+        Add("Lịch BLS", CalendarData.BlsUrl, dates?.Checked, 12, 1, body =>
             { var value = Schedule(body, now); return () => dates = value; });
 
         var ny = TimeZoneInfo.ConvertTime(now, CalendarData.NY);

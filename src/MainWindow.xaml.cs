@@ -376,7 +376,7 @@ public partial class MainWindow : Window
         var row = Table.SelectedItem as EventRow;
         (Source.Content, Source.Tag) = row is null
             ? _view == View.Nfp
-                ? (L("Lịch công bố BLS ↗", "BLS release calendar ↗"), "https://www.bls.gov/schedule/news_release/empsit.htm")
+                ? (L("Lịch công bố BLS ↗", "BLS release calendar ↗"), CalendarData.BlsUrl)
                 : (L("Mở Forex Factory ↗", "Open Forex Factory ↗"), "https://www.forexfactory.com/calendar")
             : row.ReadingLink(DateTimeOffset.UtcNow);
     }

@@ -446,22 +446,22 @@ internal sealed class MarketFeed(HttpClient http, Func<string, CancellationToken
             .GroupBy(e => (e.Currency, e.Title)).Select(g => g.MaxBy(x => x.At)!)) {
             (string currency, string title) = (e.Currency, e.Title);
             if (currency == "GBP" && FastReleases.Uk.TryGetValue(title, out FastReleases.Series series))
-                Start("ONS " + series.Id, Frequency(e, "ONS"), async () => {
+                Start("ONS " + series.Id, Frequency(e, FastReleases.Ons), async () => {
                     string data = await http.GetStringAsync(series.Url + "/data", ct);
                     MarketQuote quote = FastReleases.UkFigure(data, e, series);
                     return () => Apply([quote]);
                 }, e.At);
-            else if (FastReleases.IsCanada(e)) Start("Bank of Canada", Frequency(e, "Bank of Canada"),
+            else if (FastReleases.IsCanada(e)) Start("Bank of Canada", Frequency(e, FastReleases.Canada),
                 async () => {
                     byte[] raw = await downloadReport(FastReleases.CanadianUrl(e), ct);
                     MarketQuote quote = FastReleases.CanadianDecision(Encoding.UTF8.GetString(raw), e);
                     return () => Apply([quote]);
                 }, e.At);
             else if (e.Nfp || FastReleases.IsClaims(e)) Start(e.Nfp ? "US payroll report" : "US initial claims",
-                Frequency(e, e.Nfp ? "BLS · báo cáo" : "U.S. Department of Labor"), async () => {
+                Frequency(e, e.Nfp ? FastReleases.Payroll : FastReleases.Claims), async () => {
                     MarketQuote quote;
                     byte[] raw = await downloadReport(e.Nfp ? FastReleases.PayrollUrl(e)
-                        : "https://www.dol.gov/ui/data.pdf", ct);
+                        : FastReleases.ClaimsUrl, ct);
                     if (!raw.AsSpan().StartsWith("%PDF-"u8)) throw new InvalidDataException("Missing labor report");
                     using PdfDocument document = PdfDocument.Open(raw);
                     quote = FastReleases.UsFigure(ContentOrderTextExtractor.GetText(document.GetPage(1)), e);
@@ -469,21 +469,20 @@ internal sealed class MarketFeed(HttpClient http, Func<string, CancellationToken
                 }, e.At);
         }
         if (ev.Count > 0) Start("PipAtlas", recent is not null ? 15 : 30, async () => {
-            string json = await http.GetStringAsync("https://pipatlas.com/api/actuals", ct);
+            string json = await http.GetStringAsync(ReleaseSources.AtlasUrl, ct);
             List<MarketQuote> q = ReleaseSources.Atlas(json, ev, now);
             return () => Apply(q);
         });
         Econ? treasury = ev.Where(e => ReleaseSources.IsTreasuryAuction(e) && e.At <= now &&
             e.At > now.AddDays(-8)).MaxBy(e => e.At);
-        if (treasury is not null) Start("Treasury", Frequency(treasury, "U.S. Treasury"), async () => {
-            string json = await http.GetStringAsync(
-                "https://www.treasurydirect.gov/TA_WS/securities/auctioned?format=json", ct);
+        if (treasury is not null) Start("Treasury", Frequency(treasury, ReleaseSources.TreasuryName), async () => {
+            string json = await http.GetStringAsync(ReleaseSources.TreasuryUrl, ct);
             List<MarketQuote> q = ReleaseSources.Treasury(json, ev, now);
             return () => Apply(q);
         }, treasury.At);
         Econ? italy = ev.Where(e => ReleaseSources.IsItalyJobs(e) && e.At <= now &&
             e.At > now.AddDays(-8)).MaxBy(e => e.At);
-        if (italy is not null) Start("Istat", Frequency(italy, "Istat"), async () => {
+        if (italy is not null) Start("Istat", Frequency(italy, ReleaseSources.ItalyName), async () => {
             string html = await http.GetStringAsync(ReleaseSources.ItalyUrl(italy), ct);
             MarketQuote q = ReleaseSources.Italy(html, italy);
             return () => Apply([q]);
