@@ -34,7 +34,7 @@ internal static class FastReleases
         return new(e.At, e.Currency, e.Title, value.ToString("0.0##", CalendarData.En) + "%", "", "", Ons, series.Url, null);
     }
     internal static bool IsClaims(Econ e) => e.Currency == "USD" && e.Title == "Unemployment Claims"; internal static bool IsCanada(Econ e) => e.Currency == "CAD" && e.Title == "Overnight Rate";
-    internal static string CanadianUrl(Econ e) { var time = TimeZoneInfo.ConvertTime(e.At, CalendarData.NY); return time.ToString("'https://www.bankofcanada.ca/'yyyy/MM'/fad-press-release-'yyyy-MM-dd'/'", CalendarData.En); }
+    internal static string CanadianUrl(Econ e) => TimeZoneInfo.ConvertTime(e.At, CalendarData.NY).ToString("'https://www.bankofcanada.ca/'yyyy/MM'/fad-press-release-'yyyy-MM-dd'/'", CalendarData.En);
     internal static MarketQuote CanadianDecision(string html, Econ e)
     {
         var expected = CanadianUrl(e);

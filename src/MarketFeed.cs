@@ -495,14 +495,14 @@ internal sealed class MarketFeed(HttpClient http, Func<string, CancellationToken
             async () => {
                 string rss = await http.GetStringAsync(Monetary, ct);
                 // Only the newest statement already posted is read.
-                var posted = MarketFeed.StatementLinks(rss).Where(x => x.At <= now).Take(1);
+                var posted = StatementLinks(rss).Where(x => x.At <= now).Take(1);
                 List<FedDecision> found = [];
                 foreach ((DateTimeOffset at, string url) in posted) {
                     DateOnly day = DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(at, CalendarData.NY).Date);
                     // A stored decision is read again on every check for three hours after
                     // posting. After that, only a manual check reads it again.
                     if (decisions.ContainsKey(day) && !manual && now - at > TimeSpan.FromHours(3)) continue;
-                    found.Add(MarketFeed.Decision(await http.GetStringAsync(url, ct), at, url));
+                    found.Add(Decision(await http.GetStringAsync(url, ct), at, url));
                 }
                 return () => {
                     foreach (FedDecision d in found)
@@ -511,7 +511,7 @@ internal sealed class MarketFeed(HttpClient http, Func<string, CancellationToken
             }, decision?.At);
         Start("Myfxbook", awaiting ? .5 : manual || recent is not null ? 1 : 2,
             async () => {
-                List<MarketQuote> q = MarketFeed.FromRss(await http.GetStringAsync(Rss, ct), ev, now);
+                List<MarketQuote> q = FromRss(await http.GetStringAsync(Rss, ct), ev, now);
                 return () => Apply(q);
             }, recent?.At);
         Econ? cpi = ev.Where(e => IsUsCpi(e) && e.At <= now && now - e.At < TimeSpan.FromDays(8)).MaxBy(e => e.At);
@@ -536,7 +536,7 @@ internal sealed class MarketFeed(HttpClient http, Func<string, CancellationToken
             bool freshness = ev.Any(e => e.Title == "Crude Oil Inventories" && e.At <= now &&
                 (now - e.At).TotalMinutes is >= 0 and <= 90);
             Start("EIA", manual || freshness ? 2 : 60, async () => {
-                List<MarketQuote> q = MarketFeed.Oil(await http.GetStringAsync(Energy, ct), ev, now);
+                List<MarketQuote> q = Oil(await http.GetStringAsync(Energy, ct), ev, now);
                 return () => Apply(q);
             });
         }
@@ -559,7 +559,7 @@ internal sealed class MarketFeed(HttpClient http, Func<string, CancellationToken
                         string url = "https://api.nasdaq.com/api/calendar/economicevents?date=" +
                             day.ToString("yyyy-MM-dd", CalendarData.En);
                         string json = await http.GetStringAsync(url, ct);
-                        List<MarketQuote> q = MarketFeed.FromNasdaq(json, day, ev, now);
+                        List<MarketQuote> q = FromNasdaq(json, day, ev, now);
                         return () => Apply(q);
                     } finally { slots.Release(); }
                 }, relevant ? recent?.At : null);

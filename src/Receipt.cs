@@ -17,11 +17,11 @@ internal record Receipt(
 /// Markets and Receipts are null when omitted, so check them before use.
 /// </summary>
 internal record Data(
-    System.Collections.Generic.List<Block> Blocks,
+    List<Block> Blocks,
     Dates Schedule,
     Stats Payrolls,
     MarketSnapshot? Markets = null,
-    System.Collections.Generic.List<Receipt>? Receipts = null);
+    List<Receipt>? Receipts = null);
 
 internal record Item(
     Econ Event,

@@ -18,8 +18,8 @@ internal static class ReleaseSources
     static string Text(JsonElement row, string key) => row.TryGetProperty(key, out var v)
         && v.ValueKind == JsonValueKind.String ? v.GetString()!.Trim() : "";
     const string Number = @"[+\-]?(?:\d+(?:\.\d+)?|\.\d+)";
-    internal static System.Collections.Generic.List<MarketQuote> Atlas(
-        string body, System.Collections.Generic.List<Econ> events, DateTimeOffset now)
+    internal static List<MarketQuote> Atlas(
+        string body, List<Econ> events, DateTimeOffset now)
     {
         string EventKey(Econ e)
         {
@@ -39,7 +39,7 @@ internal static class ReleaseSources
         var rows = doc.RootElement.GetProperty("actualsV2");
         if (rows.ValueKind != JsonValueKind.Object)
             throw new InvalidDataException("No currency-qualified actuals");
-        var result = new System.Collections.Generic.List<MarketQuote>();
+        var result = new List<MarketQuote>();
         // An event later than the snapshot cannot have its actual in it.
         var scheduled = events.Where(e => !MarketFeed.Document(e) && e.At <= now &&
             e.At <= updated).ToList();
@@ -69,12 +69,12 @@ internal static class ReleaseSources
         return result;
     }
     internal static bool IsTreasuryAuction(Econ e) => e.Currency == "USD" &&
-        System.Text.RegularExpressions.Regex.IsMatch(e.Title, @"^\d{1,2}-y (?:Bond|Note) Auction$");
-    internal static System.Collections.Generic.List<MarketQuote> Treasury(
-        string body, System.Collections.Generic.List<Econ> events, DateTimeOffset now)
+        Regex.IsMatch(e.Title, @"^\d{1,2}-y (?:Bond|Note) Auction$");
+    internal static List<MarketQuote> Treasury(
+        string body, List<Econ> events, DateTimeOffset now)
     {
         using var doc = JsonDocument.Parse(body);
-        var rows = new System.Collections.Generic.List<MarketQuote>();
+        var rows = new List<MarketQuote>();
         foreach (var a in doc.RootElement.EnumerateArray())
         {
             var type = Text(a, "securityType");
@@ -128,31 +128,31 @@ internal static class ReleaseSources
         // The page date and headline quarter must both match the event, so an earlier release at a
         // reused page cannot supply the figure.
         if (!IsItalyJobs(e) ||
-            !System.Text.RegularExpressions.Regex.IsMatch(html,
+            !Regex.IsMatch(html,
                 @"<meta\s+property=""datePublished""\s+content=""" + date + @"""") ||
-            !System.Text.RegularExpressions.Regex.IsMatch(html,
+            !Regex.IsMatch(html,
                 @"<h1\b[^>]*>\s*Labour market\s*[-–—]\s*Q" + quarter + " " + year + @"\s*</h1>",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                RegexOptions.IgnoreCase))
             throw new InvalidDataException("Istat publication date or quarter mismatch");
         const RegexOptions options = RegexOptions.IgnoreCase | RegexOptions.Singleline;
-        foreach (Match p in System.Text.RegularExpressions.Regex.Matches(html,
+        foreach (Match p in Regex.Matches(html,
             @"<p\b[^>]*>(.*?)</p>", options))
         {
-            var text = System.Text.RegularExpressions.Regex.Replace(WebUtility.HtmlDecode(
-                System.Text.RegularExpressions.Regex.Replace(p.Groups[1].Value, @"<[^>]+>", " ")), @"\s+", " ");
+            var text = Regex.Replace(WebUtility.HtmlDecode(
+                Regex.Replace(p.Groups[1].Value, @"<[^>]+>", " ")), @"\s+", " ");
             // The "not seasonally adjusted" check is needed because that phrase also contains
             // "seasonally adjusted".
-            if (!System.Text.RegularExpressions.Regex.IsMatch(text,
+            if (!Regex.IsMatch(text,
                     @"\b(?:seasonally adjusted|adjusted for seasonal effects)\b",
                     RegexOptions.IgnoreCase) ||
-                System.Text.RegularExpressions.Regex.IsMatch(text,
+                Regex.IsMatch(text,
                     @"\b(?:not|non)[ -]seasonally adjusted\b", RegexOptions.IgnoreCase)) continue;
             // Only text before a provisional-data phrase is kept, so monthly provisional rates
             // later in the same paragraph are never read as the quarterly figure.
-            var provisional = System.Text.RegularExpressions.Regex.Split(text,
+            var provisional = Regex.Split(text,
                 @"\b(?:according to (?:the )?provisional|in the provisional|provisional (?:monthly )?data)\b",
                 RegexOptions.IgnoreCase)[0];
-            var values = System.Text.RegularExpressions.Regex.Matches(provisional,
+            var values = Regex.Matches(provisional,
                 @"\bthe unemployment rate (?:increases to|rises to|reaches|decreases to|falls to|drops to|remains (?:stable )?at|stands at)\s+(\d{1,2}(?:\.\d+)?)%",
                 RegexOptions.IgnoreCase);
             // Exactly one rate must remain. None or several is ambiguous, and the next paragraph
