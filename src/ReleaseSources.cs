@@ -52,11 +52,11 @@ internal static class ReleaseSources
             // Rows are keyed by EventKey. The Unicode minus becomes an ASCII hyphen so that Number
             // can match.
             var value = Text(rows, group.Key).Replace('−', '-');
-            string schema = @$"^{Number}[%KMBT]?$";
+            string singleFigure = @$"^{Number}[%KMBT]?$";
             bool auction = e.Title.Contains("Auction", StringComparison.OrdinalIgnoreCase);
             // Auction actuals are a "yield|bid-to-cover" pair, such as "4.250|2.45". Other actuals
             // are one number with an optional %, K, M, B or T suffix.
-            if (!Regex.IsMatch(value, auction ? @$"^{Number}\|{Number}$" : schema)) continue;
+            if (!Regex.IsMatch(value, auction ? @$"^{Number}\|{Number}$" : singleFigure)) continue;
             // If the previous or forecast value uses %, an actual without % is treated as a
             // different unit and skipped.
             if (!auction && ((e.Previous.EndsWith('%') || e.Forecast.EndsWith('%')) &&
